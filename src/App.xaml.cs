@@ -663,8 +663,3 @@ public partial class App : Application
         }
     }
 }
-public class FailData
-{
-	public string function;
-	public string error;
-}

@@ -2,6 +2,24 @@ using System.Threading.Tasks;
 
 
 namespace MultiClockIn.Views;
+
+/// <summary>
+/// What Show hands back: the button pressed and the ID of the client chosen ("" for none).
+/// </summary>
+public class aslRet
+{
+    public string reply = "";
+    public string clientID = "";
+}
+
+/// <summary>
+/// Button that carries its reply in szTag, like MySwitch carries its name.
+/// </summary>
+public class MyButton : Button
+{
+    public string szTag = "";
+}
+
 public partial class actionselect : ContentPage
 {
     bool m_bOffline;

@@ -1,5 +1,4 @@
 using System.Xml.Linq;
-using MultiClockIn.Classes;
 
 namespace MultiClockIn.Views;
 
@@ -22,7 +21,7 @@ public partial class clockingreport : ContentPage
 		// With no server configured, setup is pushed over this page.
 		if (App.mp.m_szServer == "")
 		{
-			Navigation.PushAsync(new import());
+			Navigation.PushAsync(new settings());
 		}
 		DateFrom.Date = DateTime.Today;
 		DateTo.Date = DateTime.Today;
@@ -46,8 +45,8 @@ public partial class clockingreport : ContentPage
         // Both dates are sent as midnight, so the to date is the start of that day; the zero flag
         // is "1" when people with no clockings should be included.
         App.mp.CallServerFunctionRetry(this, "ClockingReportsAndTotals?userID=" + App.Encrypt(App.mp.szUserID) + 
-			"&from=" + DateFrom.Date.ToString("yyyy-MM-dd") + " 00:00:00" + 
-			"&to=" + DateTo.Date.ToString("yyyy-MM-dd") +  " 00:00:00" +
+			"&from=" + DateFrom.Date.Value.ToString("yyyy-MM-dd") + " 00:00:00" + 
+			"&to=" + DateTo.Date.Value.ToString("yyyy-MM-dd") +  " 00:00:00" +
 			"&zero=" + szZero
             , false, HandleReturn, HandleFail, true);
     }

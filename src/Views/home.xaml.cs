@@ -38,7 +38,7 @@ public partial class home : ContentPage
       // An empty server name means setup has not been done, so the setup page is pushed over this
       // one.
       if (App.mp.m_szServer == "")
-         await Navigation.PushAsync(new import());    
+         await Navigation.PushAsync(new settings());    
    }
 
    public ImageSource LoadImage()

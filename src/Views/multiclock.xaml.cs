@@ -1,7 +1,6 @@
 using Microsoft.Maui.Graphics;
 using System.Collections.Generic;
 using System.Text.Json.Nodes;
-using MultiClockIn.DataPages;
 using MultiClockIn.Views;
 using Microsoft.Maui.Storage;
 using System;
@@ -390,12 +389,12 @@ public partial class multiclock : ContentPage
         string staff = "";
         // Joins the picked date and time into one value. Seconds come from the time picker, which
         // is set with seconds when rows load.
-        DateTime dt = new DateTime(DateFrom.Date.Year,
-            DateFrom.Date.Month,
-            DateFrom.Date.Day,
-            TimeFrom.Time.Hours,
-            TimeFrom.Time.Minutes,
-            TimeFrom.Time.Seconds);
+        DateTime dt = new DateTime(DateFrom.Date.Value.Year,
+            DateFrom.Date.Value.Month,
+            DateFrom.Date.Value.Day,
+            TimeFrom.Time.Value.Hours,
+            TimeFrom.Time.Value.Minutes,
+            TimeFrom.Time.Value.Seconds);
 
         string sz = "Do you wish to clock in the following staff at " + dt.ToString("dd/MM/yyyy HH:mm") + "\r\n";
         // Cast assumes ItemsSource was set by a reply or a select button. It stays null until the
@@ -467,12 +466,12 @@ HandleReturn1006, HandleClockFail, true);
         }
 
         string staff = "";
-        DateTime dt = new DateTime(DateFrom.Date.Year,
-            DateFrom.Date.Month,
-            DateFrom.Date.Day,
-            TimeFrom.Time.Hours,
-            TimeFrom.Time.Minutes,
-            TimeFrom.Time.Seconds);
+        DateTime dt = new DateTime(DateFrom.Date.Value.Year,
+            DateFrom.Date.Value.Month,
+            DateFrom.Date.Value.Day,
+            TimeFrom.Time.Value.Hours,
+            TimeFrom.Time.Value.Minutes,
+            TimeFrom.Time.Value.Seconds);
 
         string sz = "Do you wish to clock out the following staff at " + dt.ToString("dd/MM/yyyy HH:mm") + "\r\n";
         foreach (AreaDisplay row in (List<AreaDisplay>)(cbEmployees.ItemsSource))

@@ -37,10 +37,10 @@ namespace MultiClockIn.Views
             
             BrandPage();
 
-            // With no server configured, the import page is pushed first.
+            // With no server configured, the setup page is pushed first.
             if (App.mp.m_szServer == "")
             {
-                Navigation.PushAsync(new import());
+                Navigation.PushAsync(new settings());
             }
         }
 
