@@ -59,11 +59,11 @@ public partial class clockingreport : ContentPage
         if (szIn != null)
 		{
 			string szXML = szIn;
-			int iEndOfHtml = szXML.IndexOf("</body>");
+			int iEndOfHtml = szXML.IndexOf("</html>");
 			if (iEndOfHtml != -1)
 			{
-				// Cut just past "</body>" (7 characters) so any trailing text after the body does
-				// not stop XDocument.Parse; a reply without "</body>" draws nothing and leaves the
+				// Cut just past "</html>" (7 characters) so any trailing text after the document does
+				// not stop XDocument.Parse; a reply without "</html>" draws nothing and leaves the
 				// old grids in place.
 				szXML = szXML.Substring(0, iEndOfHtml + 7);
 				// Only the first descendant's own descendants are walked, so tables, rows and

@@ -128,6 +128,16 @@ public class FilePreferences : IPreferences
 	void Save() => File.WriteAllText(m_path, JsonSerializer.Serialize(m_values));
 }
 
+/// <summary>Point sizes for named font sizes ("Medium"), as a platform gives them.</summary>
+class FontSizes : IFontNamedSizeService
+{
+	public double GetNamedSize(NamedSize size, Type targetElementType, bool useOldSizes) => size switch
+	{
+		NamedSize.Micro => 10, NamedSize.Small or NamedSize.Caption => 12, NamedSize.Medium => 17,
+		NamedSize.Large or NamedSize.Title => 22, NamedSize.Subtitle => 16, _ => 14
+	};
+}
+
 /// <summary>An open alert, action sheet or prompt, waiting for `answer`.</summary>
 public class Dialog
 {
@@ -224,6 +234,7 @@ public static class HostDevice
 		Dialogs.Clear();
 		var dispatcher = new UiDispatcher(Ui);
 		DispatcherProvider.SetCurrent(dispatcher);
+		DependencyService.RegisterSingleton<IFontNamedSizeService>(new FontSizes());
 		typeof(Preferences).GetMethod("SetDefault", BindingFlags.NonPublic | BindingFlags.Static)
 			.Invoke(null, new object[] { new FilePreferences(dataDir) });
 

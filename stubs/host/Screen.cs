@@ -37,7 +37,7 @@ public static class Screen
 				names.TryGetValue(v, out var name);
 				if (v is Label l) lastLabel = l.Text;
 				// A switch with no x:Name goes by the label before it.
-				if (name == null && v is Switch) name = lastLabel;
+				if (name == null && v is Switch && row == 0) name = lastLabel;
 				items.Add(new Item(v, name, row));
 			}
 			if (e is ListView lv && lv.ItemTemplate != null && lv.ItemsSource != null)
@@ -72,7 +72,8 @@ public static class Screen
 		{
 			case Label l:
 				if (string.IsNullOrEmpty(l.Text)) return null;
-				return l.TextColor != null && it.Row > 0 ? l.Text + " (" + ColourName(l.TextColor) + ")" : l.Text;
+				string text = l.Text.Trim().Replace("\r\n", " / ").Replace("\n", " / ");
+				return l.TextColor != null && it.Row > 0 ? text + " (" + ColourName(l.TextColor) + ")" : text;
 			case Button b: return "[" + b.Text + "]" + (b.IsEnabled ? "" : " [disabled]");
 			case Entry e: return n + "= " + (e.IsPassword ? new string('*', (e.Text ?? "").Length) : e.Text) + (e.IsEnabled ? "" : " [disabled]");
 			case Editor ed: return n + "= " + ed.Text;
