@@ -31,6 +31,7 @@ public partial class login : ContentPage
 
         tbPassword.Completed += (sender, e) =>
         { // Activation of hardware keys may work differently on different platforms, 有几种方法检测到 Enter 键被按下
+            App.mp.m_szLastUser = tbName.Text;
             App.mp.CallServerFunctionRetryOff(this, "GetVersion", false, HandleVer, HandleFail, true, "Version", m_bOffline);
             tbName.IsEnabled = false;
             tbPassword.IsEnabled = false;
@@ -93,6 +94,7 @@ public partial class login : ContentPage
     }
     void Login_Tapped(System.Object sender, System.EventArgs e)
     {
+        App.mp.m_szLastUser = tbName.Text;
         App.mp.CallServerFunctionRetryOff(this, "GetVersion", false, HandleVer, HandleFail, true, "Version", m_bOffline);
         tbName.IsEnabled = false;
         tbPassword.IsEnabled = false;
@@ -106,6 +108,7 @@ public partial class login : ContentPage
             return;
         }
         m_bOffline = true;
+        App.mp.m_szLastUser = tbName.Text;
         App.mp.CallServerFunctionRetryOff(this, "GetVersion", false, HandleVer, HandleFail, true, "Version", m_bOffline);
         tbName.IsEnabled = false;
         tbPassword.IsEnabled = false;

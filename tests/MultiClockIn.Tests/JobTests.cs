@@ -80,7 +80,7 @@ public class JobTests
 	public void LoginOffline_UsesTheCachedReplies()
 	{
 		var s = new Server();
-		Phone.StartOn(s, ("User", "manager"));
+		Phone.StartOn(s);
 		Phone.Login();
 		Phone.Do("tap Log Out");
 		s.Dispose();
@@ -88,7 +88,10 @@ public class JobTests
 		Assert.Contains("sheet: Off-line mode may not show the latest data", Screen.Draw());
 		string screen = Phone.Do("answer OK");
 		Assert.Equal("main", Phone.Page);
+		Assert.Contains("[Multi Clock]", screen);
+		Assert.Contains("[Log Out]", screen);
 		Assert.DoesNotContain("[Roll Call]", screen);
+		Assert.DoesNotContain("[Clocking Report]", screen);
 	}
 
 	[Theory]
