@@ -587,6 +587,9 @@ public partial class App : Application
 							else
 								break;
 						}
+						if (dataStream != null) dataStream.Dispose();
+						if (reader != null) reader.Dispose();
+						if (response != null) response.Dispose();
 						HandleOutput("");
 						return;
 					}

@@ -120,9 +120,7 @@ public partial class locations : ContentPage
                     var nfield = 0;
                     foreach (var field in row)
                     {
-                        // Only fields 0 and 1 get a label; nfield still counts every field, so the
-                        // switch column index equals the field count, which is 2 only for rows of
-                        // exactly two fields.
+                        // Only fields 0 and 1 get a label; the switch always goes in column 2.
                         if (nfield < 2)
                         {
                             var p = new StackLayout();
@@ -207,7 +205,7 @@ public partial class locations : ContentPage
 
                     jgrd.Children.Add(p2);
                     Microsoft.Maui.Controls.Grid.SetRow(p2, nrows);
-                    Microsoft.Maui.Controls.Grid.SetColumn(p2, nfield);
+                    Microsoft.Maui.Controls.Grid.SetColumn(p2, 2);
                     nfield++;
                     nrows++;
                 }

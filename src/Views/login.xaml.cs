@@ -32,10 +32,10 @@ public partial class login : ContentPage
         tbPassword.Completed += (sender, e) =>
         { // Activation of hardware keys may work differently on different platforms, 有几种方法检测到 Enter 键被按下
             App.mp.m_szLastUser = tbName.Text;
-            App.mp.CallServerFunctionRetryOff(this, "GetVersion", false, HandleVer, HandleFail, true, "Version", m_bOffline);
             tbName.IsEnabled = false;
             tbPassword.IsEnabled = false;
             btnLogin.IsEnabled = false;
+            App.mp.CallServerFunctionRetryOff(this, "GetVersion", false, HandleVer, HandleFail, true, "Version", m_bOffline);
         };
     }
     public void BrandPage()
@@ -68,7 +68,7 @@ public partial class login : ContentPage
         try
         {
             string x = App.mp.Decrypt(dbPassword);
-            if (txtPassword.Length > 8 && txtPassword.Length <= x.Length && txtPassword == x.Substring(0, txtPassword.Length))
+            if (txtPassword.Length > 8 && txtPassword == x.TrimEnd('\0'))
             {
                 return true;
             }
@@ -95,10 +95,10 @@ public partial class login : ContentPage
     void Login_Tapped(System.Object sender, System.EventArgs e)
     {
         App.mp.m_szLastUser = tbName.Text;
-        App.mp.CallServerFunctionRetryOff(this, "GetVersion", false, HandleVer, HandleFail, true, "Version", m_bOffline);
         tbName.IsEnabled = false;
         tbPassword.IsEnabled = false;
         btnLogin.IsEnabled = false;
+        App.mp.CallServerFunctionRetryOff(this, "GetVersion", false, HandleVer, HandleFail, true, "Version", m_bOffline);
     }
     async void LoginOffline_Tapped(System.Object sender, System.EventArgs e)
     {
@@ -109,10 +109,10 @@ public partial class login : ContentPage
         }
         m_bOffline = true;
         App.mp.m_szLastUser = tbName.Text;
-        App.mp.CallServerFunctionRetryOff(this, "GetVersion", false, HandleVer, HandleFail, true, "Version", m_bOffline);
         tbName.IsEnabled = false;
         tbPassword.IsEnabled = false;
         btnLogin.IsEnabled = false;
+        App.mp.CallServerFunctionRetryOff(this, "GetVersion", false, HandleVer, HandleFail, true, "Version", m_bOffline);
     }
     public bool HandleVer(string szIn)
     {
@@ -128,14 +128,18 @@ public partial class login : ContentPage
                     App.m_szServiceVer = szIn;
                     Preferences.Default.Set<string>("Ver", App.m_szServiceVer);
                     App.mp.CallServerFunctionRetryOff(this, "W8NFCUsersByName?szName=" + App.Encrypt(tbName.Text), false, HandleReturn, HandleFail, true, "Users", m_bOffline);
+                    return true;
                 }
             }
         }
-        return true;
+        return HandleReturn(null);
     }
     public bool HandleFail(FailData fd)
     {
         DisplayAlert("Communications Problem", "Server not found", "Close");
+        tbName.IsEnabled = true;
+        tbPassword.IsEnabled = true;
+        btnLogin.IsEnabled = true;
         return true;
     }
     public bool HandleReturn(string szIn)

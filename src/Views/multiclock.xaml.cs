@@ -397,9 +397,9 @@ public partial class multiclock : ContentPage
             TimeFrom.Time.Value.Seconds);
 
         string sz = "Do you wish to clock in the following staff at " + dt.ToString("dd/MM/yyyy HH:mm") + "\r\n";
-        // Cast assumes ItemsSource was set by a reply or a select button. It stays null until the
-        // first rows arrive.
-        foreach (AreaDisplay row in (List<AreaDisplay>)(cbEmployees.ItemsSource))
+        // ItemsSource is set by a reply or a select button. Until the first rows arrive it is null,
+        // which counts as nothing selected.
+        foreach (AreaDisplay row in (List<AreaDisplay>)(cbEmployees.ItemsSource) ?? new List<AreaDisplay>())
         {
             if (row.Selected)
             {
@@ -474,7 +474,7 @@ HandleReturn1006, HandleClockFail, true);
             TimeFrom.Time.Value.Seconds);
 
         string sz = "Do you wish to clock out the following staff at " + dt.ToString("dd/MM/yyyy HH:mm") + "\r\n";
-        foreach (AreaDisplay row in (List<AreaDisplay>)(cbEmployees.ItemsSource))
+        foreach (AreaDisplay row in (List<AreaDisplay>)(cbEmployees.ItemsSource) ?? new List<AreaDisplay>())
         {
             if (row.Selected)
             {

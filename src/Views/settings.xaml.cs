@@ -158,10 +158,13 @@ public partial class settings : ContentPage
         App.mp.m_nMethod = cbMethod.SelectedIndex;
         Preferences.Default.Set<string>("Method", cbMethod.SelectedIndex.ToString(), null);
 
-        // If the version reply never arrived, cbFilter has no items and SelectedIndex is -1, so -1
-        // is what gets stored.
-        App.mp.m_nFilter = cbFilter.SelectedIndex;
-        Preferences.Default.Set<string>("Filter", cbFilter.SelectedIndex.ToString(), null);
+        // If the version reply never arrived, cbFilter has no items and SelectedIndex is -1, so the
+        // saved filter is kept.
+        if (cbFilter.SelectedIndex != -1)
+        {
+            App.mp.m_nFilter = cbFilter.SelectedIndex;
+            Preferences.Default.Set<string>("Filter", cbFilter.SelectedIndex.ToString(), null);
+        }
     }
 
     /// <summary>

@@ -84,7 +84,13 @@ public class JobTests
 		Phone.Login();
 		Phone.Do("tap Log Out");
 		s.Dispose();
-		Phone.Do("tap Login", "type tbPassword supervisor1", "tap Login Off-line");
+		Phone.Do("tap Login", "type tbPassword supervisor1", "tap Login");
+		Assert.Contains("alert: Communications Problem: Server not found", Screen.Draw());
+		Assert.DoesNotContain("[Login] [disabled]", Phone.Do("answer Close"));
+		Phone.Do("type tbPassword supervisor2", "tap Login Off-line", "answer OK");
+		Assert.Contains("alert: Password Authority", Screen.Draw());
+		Assert.DoesNotContain("[Login] [disabled]", Phone.Do("answer OK"));
+		Phone.Do("type tbPassword supervisor1", "tap Login Off-line");
 		Assert.Contains("sheet: Off-line mode may not show the latest data", Screen.Draw());
 		string screen = Phone.Do("answer OK");
 		Assert.Equal("main", Phone.Page);
@@ -160,7 +166,9 @@ public class JobTests
 		Phone.Do("tap Clock In", "tap Yes");
 		Assert.Contains("alert: Send Failure", Screen.Draw());
 		Assert.Single(App.fds);
-		Phone.Do("answer OK", "tap Back", "tap Log Out");
+		Phone.Do("answer OK", "tap Back", "tap Multi Clock", "answer Close", "tap Clock Out");
+		Assert.Contains("actionselect", Screen.Draw());
+		Phone.Do("tap No", "tap Back", "tap Log Out");
 		Assert.Contains("[Attendance records stored in app = 1]", Screen.Draw());
 		Assert.Contains("ClockInStaff3", Phone.Pref("FailData"));
 		using var again = new Server(address: s.Address);

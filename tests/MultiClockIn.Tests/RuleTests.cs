@@ -64,6 +64,7 @@ public class RuleTests
 	[Theory]
 	[InlineData("clerk", "clock", true)]
 	[InlineData("manager", "supervis", false)]
+	[InlineData("manager", "supervisor", false)]
 	[InlineData("clerk", "clocks", false)]
 	public void Password_NewAndOldForms(string user, string password, bool accepted)
 	{
