@@ -1,26 +1,24 @@
 using System.Collections.Generic;
-using Microsoft.Maui.Controls.Xaml;
 
 namespace MultiClockIn.Views;
 
 /// <summary>
-/// Permission3 is a leaf entry with a name, an integer ID and an integer state.
+/// A job function permission: a leaf entry with a name, an integer ID and an integer state.
 /// </summary>
-[XamlCompilation(XamlCompilationOptions.Compile)]
-public class Permission3
+public class JobFunctionPermission
 {
     public string Name = "";
     public int ID;
     public int State;
 }
 /// <summary>
-/// Permission2 groups Permission3 entries under one name with an on or off state.
+/// An area permission groups job function permissions under one name with an on or off state.
 /// </summary>
-public class Permission2
+public class AreaPermission
 {
     public string Name = "";
     public bool State;
-    public List<Permission3> JF = new List<Permission3>();
+    public List<JobFunctionPermission> JF = new List<JobFunctionPermission>();
 }
 
 /// <summary>
@@ -52,8 +50,8 @@ public class User
     public int Optimised;
     public int Clients;
 
-    public List<Permission2> Area = new List<Permission2>();
-    public List<Permission3> JF = new List<Permission3>();
+    public List<AreaPermission> Area = new List<AreaPermission>();
+    public List<JobFunctionPermission> JF = new List<JobFunctionPermission>();
     public string szArea="";
     public string szJF = "";
 }

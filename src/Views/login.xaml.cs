@@ -302,7 +302,7 @@ public partial class login : ContentPage
                                                     { if (UserRows[i2].Area[i4].Name == szName) { bFound = true; } }
                                                     if (!bFound)
                                                     {
-                                                        Permission2 p = new Permission2();
+                                                        AreaPermission p = new AreaPermission();
                                                         UserRows[i2].Area.Add(p);
                                                         p.Name = szName;
                                                         if (szValue.ToLower().Trim() == "true")
@@ -371,7 +371,7 @@ public partial class login : ContentPage
                                                                         { if (p.JF[i4].Name == szName2) { bFound2 = true; } }
                                                                         if (!bFound2)
                                                                         {
-                                                                            Permission3 p2 = new Permission3();
+                                                                            JobFunctionPermission p2 = new JobFunctionPermission();
                                                                             p.JF.Add(p2);
                                                                             p2.Name = szName2;
                                                                             p2.State = Int32Parse(szValue2);
@@ -406,7 +406,7 @@ public partial class login : ContentPage
                                                     { if (UserRows[i2].JF[i4].Name == szName2) { bFound2 = true; } }
                                                     if (!bFound2)
                                                     {
-                                                        Permission3 p2 = new Permission3();
+                                                        JobFunctionPermission p2 = new JobFunctionPermission();
                                                         UserRows[i2].JF.Add(p2);
                                                         p2.Name = szName2;
                                                         p2.State = Int32Parse(szValue2);
