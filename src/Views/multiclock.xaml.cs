@@ -96,7 +96,7 @@ public partial class multiclock : ContentPage
         NavigationPage.SetHasNavigationBar(this, false);
         NavigationPage.SetHasBackButton(this, false);
 
-        string nMode = "0";
+        string szMode = "0";
         string areaCriteria = "";
 
         // Filter value maps to the server's mode: 0 gives "2", 1 (areas) gives "0", 2 (work
@@ -104,11 +104,11 @@ public partial class multiclock : ContentPage
         // criteria list.
         if (App.mp.m_nFilter == 0)
         {
-            nMode = "2";
+            szMode = "2";
         }
         else if (App.mp.m_nFilter == 2)
         {
-            nMode = "1";
+            szMode = "1";
             foreach (string sz in App.mp.selectedWorkGroups)
             {
                 areaCriteria = areaCriteria + "'" + sz + "',";
@@ -116,7 +116,7 @@ public partial class multiclock : ContentPage
         }
         else if (App.mp.m_nFilter == 1)
         {
-            nMode = "0";
+            szMode = "0";
             foreach (string sz in App.mp.selectedAreas)
             {
                 areaCriteria = areaCriteria + "'" + sz + "',";
@@ -124,7 +124,7 @@ public partial class multiclock : ContentPage
         }
         else if (App.mp.m_nFilter == 3)
         {
-            nMode = "3";
+            szMode = "3";
         }
 
         if (areaCriteria.Length > 0)
@@ -142,15 +142,15 @@ public partial class multiclock : ContentPage
 
         // Loads the staff list for the current filter. The same reply handler fills the list after
         // a clocking, so the server answer to ClockInStaff3 must use the same row layout.
-        App.mp.CallServerFunctionRetryOff(this, "ClockedInStaff2?mode=" + App.Encrypt(nMode) + "&criteria=" + App.Encrypt(areaCriteria), false,
-            HandleReturn1006, HandleFail, true, "Staff", m_bOffline);
+        App.mp.CallServerFunctionRetryOff(this, "ClockedInStaff2?mode=" + App.Encrypt(szMode) + "&criteria=" + App.Encrypt(areaCriteria), false,
+            HandleReturn, HandleFail, true, "Staff", m_bOffline);
     }
 
     /// <summary>
     /// Builds the staff list from the returned rows: column 0 is the name, 1 the ID, 2 the clocked
     /// state, 3 the last clocking time. A null reply leaves the page as it is.
     /// </summary>
-    public bool HandleReturn1006(string szIn)
+    public bool HandleReturn(string szIn)
     {
         if (szIn != null) 
         {
@@ -353,16 +353,16 @@ public partial class multiclock : ContentPage
     /// </summary>
     private async void ClockIn_Tapped(object sender, EventArgs e)
     {
-        string nMode = "0";
+        string szMode = "0";
         string areaCriteria = "";
 
         if (App.mp.m_nFilter == 0)
         {
-            nMode = "2";
+            szMode = "2";
         }
         else if (App.mp.m_nFilter == 2)
         {
-            nMode = "1";
+            szMode = "1";
             foreach (string szItem in App.mp.selectedWorkGroups)
             {
                 areaCriteria = areaCriteria + "'" + szItem + "',";
@@ -370,7 +370,7 @@ public partial class multiclock : ContentPage
         }
         else if (App.mp.m_nFilter == 1)
         {
-            nMode = "0";
+            szMode = "0";
             foreach (string szItem in App.mp.selectedAreas)
             {
                 areaCriteria = areaCriteria + "'" + szItem + "',";
@@ -378,7 +378,7 @@ public partial class multiclock : ContentPage
         }
         else if (App.mp.m_nFilter == 3)
         {
-            nMode = "3";
+            szMode = "3";
         }
 
         if (areaCriteria.Length > 0)
@@ -419,9 +419,9 @@ public partial class multiclock : ContentPage
             // The time is sent as yyyy-MM-dd HH:mm:ss, independent of the dd/MM/yyyy shown on
             // screen. A null first argument differs from the staff load, which passes this page.
             App.mp.CallServerFunctionRetry(null, "ClockInStaff3?staff=" + App.Encrypt(staff) + "&dirn=In&dt=" +
-                App.Encrypt(dt.ToString("yyyy-MM-dd HH:mm:ss")) + "&mode=" + App.Encrypt(nMode) +
+                App.Encrypt(dt.ToString("yyyy-MM-dd HH:mm:ss")) + "&mode=" + App.Encrypt(szMode) +
                 "&criteria=" + App.Encrypt(areaCriteria) + "&ClientID=" + App.Encrypt(ar.clientID), false,
-HandleReturn1006, HandleClockFail, true);
+HandleReturn, HandleClockFail, true);
         }
         
         
@@ -432,16 +432,16 @@ HandleReturn1006, HandleClockFail, true);
     /// </summary>
     private async void ClockOut_Tapped(object sender, EventArgs e)
     {
-        string nMode = "0";
+        string szMode = "0";
         string areaCriteria = "";
 
         if (App.mp.m_nFilter == 0)
         {
-            nMode = "2";
+            szMode = "2";
         }
         else if (App.mp.m_nFilter == 2)
         {
-            nMode = "1";
+            szMode = "1";
             foreach (string szItem in App.mp.selectedWorkGroups)
             {
                 areaCriteria = areaCriteria + "'" + szItem + "',";
@@ -449,7 +449,7 @@ HandleReturn1006, HandleClockFail, true);
         }
         else if (App.mp.m_nFilter == 1)
         {
-            nMode = "0";
+            szMode = "0";
             foreach (string szItem in App.mp.selectedAreas)
             {
                 areaCriteria = areaCriteria + "'" + szItem + "',";
@@ -457,7 +457,7 @@ HandleReturn1006, HandleClockFail, true);
         }
         else if (App.mp.m_nFilter == 3)
         {
-            nMode = "3";
+            szMode = "3";
         }
 
         if (areaCriteria.Length > 0)
@@ -489,9 +489,9 @@ HandleReturn1006, HandleClockFail, true);
         {
             // Uses the same ClockInStaff3 call as Clock In, with dirn=Out.
             App.mp.CallServerFunctionRetry(null, "ClockInStaff3?staff=" + App.Encrypt(staff) + "&dirn=Out&dt=" +
-                App.Encrypt(dt.ToString("yyyy-MM-dd HH:mm:ss")) + "&mode=" + App.Encrypt(nMode) +
+                App.Encrypt(dt.ToString("yyyy-MM-dd HH:mm:ss")) + "&mode=" + App.Encrypt(szMode) +
                 "&criteria=" + App.Encrypt(areaCriteria) + "&ClientID=" + App.Encrypt(ar.clientID), false,
-HandleReturn1006, HandleClockFail, true);
+HandleReturn, HandleClockFail, true);
         }
     }
 }
