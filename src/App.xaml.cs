@@ -370,8 +370,7 @@ public partial class App : Application
 			int i;
 			for(i=0;i<Data.Length;i++)
 			{
-				uint chk = Data[i];
-				toEncrypt[i] = (byte)chk;
+				toEncrypt[i] = (byte)Data[i];
 			}
 			for (i = Data.Length; i < len; i++)
 			{
@@ -399,8 +398,7 @@ public partial class App : Application
 			i = 0;
 			while (i < encryarr.Length)
 			{
-				int szTmp = encryarr[i];
-				szRet += ((int)szTmp).ToString("X2");
+				szRet += encryarr[i].ToString("X2");
 				i++;
 			}
 		}

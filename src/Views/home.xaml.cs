@@ -21,7 +21,6 @@ public partial class home : ContentPage
       NavigationPage.SetHasBackButton(this, false);
       m_bLogOut = false;
 
-      Waiter pp = new Waiter();
       Task.Factory.StartNew(new Action(Waiter.run));
 
       WriteMessage(0);
