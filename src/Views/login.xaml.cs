@@ -30,7 +30,7 @@ public partial class login : ContentPage
         tbName.Text = App.mp.m_szLastUser;
 
         tbPassword.Completed += (sender, e) =>
-        { // Activation of hardware keys may work differently on different platforms, 有几种方法检测到 Enter 键被按下
+        { // Activation of hardware keys may work differently on different platforms; this catches Enter in the password box
             App.mp.m_szLastUser = tbName.Text;
             tbName.IsEnabled = false;
             tbPassword.IsEnabled = false;
@@ -157,11 +157,11 @@ public partial class login : ContentPage
                 {
                     for (int i = 0; i < UserRows.Length; i++)
                     {
-                        if (UserRows[i].Name.ToLower() == tbName.Text.ToLower() && checkPassword(tbPassword.Text, UserRows[i].Password.ToString()))
+                        if (UserRows[i].Name.ToLower() == tbName.Text.ToLower() && checkPassword(tbPassword.Text, UserRows[i].Password))
                         {
                             App.mp.szLogID = UserRows[i].DID.ToString();
                             App.mp.szUserID = UserRows[i].ID.ToString();
-                            App.mp.m_szLastUser = UserRows[i].Name.ToString();
+                            App.mp.m_szLastUser = UserRows[i].Name;
 
                             Preferences.Default.Set<string>("User", UserRows[i].Name);
                             tbPassword.Text = "";
