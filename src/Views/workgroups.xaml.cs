@@ -3,8 +3,8 @@ namespace MultiClockIn.Views;
 using MultiClockIn.Views;
 
 /// <summary>
-/// Switch that carries the work group's name in szTag, so the shared Toggled handler knows which
-/// group to add or remove.
+/// Switch that carries its row's key in szTag (a work group or area name, a location ID), so the
+/// shared Toggled handler knows which entry to add or remove.
 /// </summary>
 public class MySwitch : Microsoft.Maui.Controls.Switch
 {

@@ -1,4 +1,4 @@
-// One test a job of ../shared/PLAN.md, through the app's own pages on the device stand-in.
+// One test for each of the app's jobs, through the app's own pages on the device stand-in.
 using DeviceStandIn;
 using MultiClockIn.Views;
 
